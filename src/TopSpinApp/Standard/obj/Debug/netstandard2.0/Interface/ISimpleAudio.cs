@@ -1,0 +1,27 @@
+using System.IO;
+
+namespace SimpleAudio
+{
+    public interface ISimpleAudioPlayer
+	{
+		bool Load(Stream audioStream);
+
+		void Play();
+
+		void Pause();
+
+		void Stop();
+
+        void KeepPageOn(object a);
+
+        void KeepScreenOnIOS();
+
+        string GetBundlePath();
+
+        string GetIOSBundlePath();
+
+        bool RemoveScreenFlagsAndroid(object a);
+
+        bool RemoveScreenFlagIOS();
+    }
+}
