@@ -365,7 +365,11 @@ namespace Xamarin.Forms
             }
         }
 
-        internal override string Line() => string.Join("\n", Rows().Select(r => "- " + r.Value));
+        internal override string Line()
+        {
+            var rows = Rows().Select(r => "- " + r.Value).ToList();
+            return rows.Count > 0 ? string.Join("\n", rows) : null;
+        }
 
         internal override bool TapText(string target)
         {
