@@ -19,9 +19,7 @@ namespace Tests
             }
             using (var app = new Start(home))
             {
-                app.Do("helmet on 0A-0B");
-                var screen = app.WaitFor("Found last helmet used and successfully connected");
-                Assert.Contains("Alert: Device found", screen);
+                Assert.Contains("Alert: Device found", app.ConnectRemembered());
             }
         }
 

@@ -104,6 +104,15 @@ namespace Tests
             Do("answer OK");
         }
 
+        // A later start with the remembered helmet on: it connects to it; gives the screen with the alert.
+        public string ConnectRemembered()
+        {
+            Do("helmet on 0A-0B");
+            var screen = WaitFor("Found last helmet used and successfully connected");
+            Do("answer OK");
+            return screen;
+        }
+
         public void Dispose()
         {
             if (!process.HasExited)

@@ -26,15 +26,15 @@ namespace Tests
                 Assert.True(screen.IndexOf("Session #55") < screen.IndexOf("Session #54"));
                 Assert.Contains("Peak RPM: 155", screen);
                 Assert.DoesNotContain("Session #5 ", screen);
-                Assert.Contains("[< Previous] (disabled)", screen);
+                Assert.Contains("[< Previous] previousBtn (disabled)", screen);
                 screen = app.Do("tap Next >");
                 Assert.Contains("1 - 5", screen);
                 Assert.Contains("Session #1 (tap)", screen);
                 Assert.DoesNotContain("Session #6 ", screen);
-                Assert.Contains("[Next >] (disabled)", screen);
+                Assert.Contains("[Next >] nextBtn (disabled)", screen);
                 screen = app.Do("tap < Previous");
                 Assert.Contains("6 - 55", screen);
-                Assert.Contains("[< Previous] (disabled)", screen);
+                Assert.Contains("[< Previous] previousBtn (disabled)", screen);
 
                 app.Do("tap cal_icon.png");
                 app.Do("pick startDate " + Day(50));
@@ -116,9 +116,7 @@ namespace Tests
             }
             using (var app = new Start(home))
             {
-                app.Do("helmet on 0A-0B");
-                app.WaitFor("Device found");
-                app.Do("answer OK");
+                app.ConnectRemembered();
                 app.Do("tap Stats");
                 Assert.Contains("Editor notesField: Felt good", app.Do("tap Session #1 Morning") + app.Do("tap View/Edit title and notes"));
             }

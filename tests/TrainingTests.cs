@@ -22,8 +22,7 @@ namespace Tests
             }
             using (var app = new Start(home))
             {
-                app.Do("helmet on 0A-0B");
-                var screen = app.WaitFor("Device found");
+                var screen = app.ConnectRemembered();
                 Assert.Contains("3 | Image: topspin_cw.png (tap) | 20 | Image: topspin_rev.png (tap) | 3", screen);
                 Assert.Contains("Picker pickerSwitcher: Start Clockwise", screen);
             }
@@ -69,9 +68,7 @@ namespace Tests
             }
             using (var app = new Start(home))
             {
-                app.Do("helmet on 0A-0B");
-                app.WaitFor("Device found");
-                app.Do("answer OK");
+                app.ConnectRemembered();
                 Assert.Contains("Session #1", app.Do("tap Stats"));
             }
         }

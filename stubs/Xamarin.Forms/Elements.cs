@@ -49,7 +49,7 @@ namespace Xamarin.Forms
 
         internal void SendUnfocused()
         {
-            Unfocused?.Invoke(this, new FocusEventArgs(this, false));
+            Unfocused?.Invoke(this, new FocusEventArgs());
         }
     }
 
@@ -206,7 +206,7 @@ namespace Xamarin.Forms
 
         public event EventHandler Clicked;
 
-        internal override string Line() => "[" + Text + "]" + (IsEnabled ? "" : " (disabled)");
+        internal override string Line() => "[" + Text + "]" + (XName != null ? " " + XName : "") + (IsEnabled ? "" : " (disabled)");
 
         internal void SendClicked()
         {
@@ -242,7 +242,7 @@ namespace Xamarin.Forms
                 text = value;
                 if (old != value)
                 {
-                    TextChanged?.Invoke(this, new TextChangedEventArgs(old, value));
+                    TextChanged?.Invoke(this, new TextChangedEventArgs());
                 }
             }
         }

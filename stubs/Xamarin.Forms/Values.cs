@@ -9,7 +9,7 @@ namespace Xamarin.Forms
     {
         internal readonly double R, G, B, A;
 
-        public Color(double r, double g, double b, double a)
+        internal Color(double r, double g, double b, double a)
         {
             R = r; G = g; B = b; A = a;
         }
@@ -56,7 +56,7 @@ namespace Xamarin.Forms
 
     public struct LayoutOptions
     {
-        public LayoutOptions(LayoutAlignment alignment, bool expands)
+        internal LayoutOptions(LayoutAlignment alignment, bool expands)
         {
             Alignment = alignment;
             Expands = expands;
@@ -82,7 +82,7 @@ namespace Xamarin.Forms
         internal readonly double Value;
         internal readonly GridUnitType Unit;
 
-        public GridLength(double value) : this(value, GridUnitType.Absolute)
+        internal GridLength(double value) : this(value, GridUnitType.Absolute)
         {
         }
 
@@ -126,26 +126,10 @@ namespace Xamarin.Forms
 
     public class FocusEventArgs : EventArgs
     {
-        public FocusEventArgs(VisualElement visualElement, bool isFocused)
-        {
-            VisualElement = visualElement;
-            IsFocused = isFocused;
-        }
-
-        public VisualElement VisualElement { get; }
-        public bool IsFocused { get; }
     }
 
     public class TextChangedEventArgs : EventArgs
     {
-        public TextChangedEventArgs(string oldTextValue, string newTextValue)
-        {
-            OldTextValue = oldTextValue;
-            NewTextValue = newTextValue;
-        }
-
-        public string OldTextValue { get; }
-        public string NewTextValue { get; }
     }
 
     public class SelectedItemChangedEventArgs : EventArgs
@@ -180,9 +164,6 @@ namespace Xamarin.Forms.Xaml
     {
         public XamlCompilationAttribute(XamlCompilationOptions xamlCompilationOptions)
         {
-            XamlCompilationOptions = xamlCompilationOptions;
         }
-
-        public XamlCompilationOptions XamlCompilationOptions { get; }
     }
 }
