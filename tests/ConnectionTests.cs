@@ -65,8 +65,8 @@ namespace Tests
                 app.Connect();
                 app.Do("helmet on 1C-2D");
                 app.Do("tap Settings");
-                var screen = app.Do("tap Disconnect and Rescan Devices");
-                Assert.Contains("Scanning for devices", screen);
+                app.Do("tap Disconnect and Rescan Devices");
+                app.WaitFor("Scanning for devices");
                 app.WaitUntil(s => s.Contains("- TopSpin - 1C-2D") && s.Contains("- TopSpin - 0A-0B"));
                 app.Do("tap TopSpin - 1C-2D");
                 app.WaitFor("Connected to new device successfully");

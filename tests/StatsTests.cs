@@ -102,7 +102,7 @@ namespace Tests
                 app.Do("tap View/Edit title and notes");
                 var screen = app.Do("type titleField " + new string('a', 31));
                 Assert.Contains("Maximum title length is 30 characters", screen);
-                Assert.Contains("Entry titleField: " + new string('a', 30) + "\n", screen.Replace("\r", ""));
+                Assert.Contains("Entry titleField: " + new string('a', 30) + "\n", screen);
                 app.Do("answer OK");
                 app.Do("type titleField Morning");
                 app.Do("type notesField Felt good");
@@ -148,7 +148,7 @@ namespace Tests
             {
                 app.Connect();
                 var screen = app.Do("tap Help");
-                Assert.Contains("- Connecting to Helmet\n- Routine Settings and Training\n- Statistics\n- Miscellaneous", screen.Replace("\r", ""));
+                Assert.Contains("- Connecting to Helmet\n- Routine Settings and Training\n- Statistics\n- Miscellaneous", screen);
                 Assert.Contains("it will try to connect to the previous helmet used", app.Do("tap Connecting to Helmet"));
                 Assert.Contains("The routine will begin in the clockwise direction", app.Do("tap Routine Settings and Training"));
                 Assert.Contains("select a date range", app.Do("tap Statistics"));

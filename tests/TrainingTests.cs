@@ -37,8 +37,8 @@ namespace Tests
             app.Do("tap topspin_rev.png");
             app.Do("pick revPicker 10");
             app.Do("pick pickerSwitcher Start Clockwise");
-            var screen = app.Do("tap startBtn");
-            Assert.Contains("To Go\n10", screen.Replace("\r", ""));
+            app.Do("tap startBtn");
+            app.WaitFor("To Go\n10");
         }
 
         [Fact]
@@ -81,7 +81,7 @@ namespace Tests
                 SetUp(app);
                 app.Do("spin ccw 300 3");
                 var screen = app.WaitFor("You are spinning in the wrong direction for the current set");
-                Assert.Contains("To Go\n10", screen.Replace("\r", ""));
+                Assert.Contains("To Go\n10", screen);
                 app.Do("answer OK");
                 app.Do("tap Close");
                 app.WaitFor("Alert: End Session");
@@ -108,7 +108,7 @@ namespace Tests
                 app.WaitFor("Loading: Reconnection in progress. . .");
                 app.Do("helmet on 0A-0B");
                 var screen = app.WaitUntil(s => !s.Contains("Loading:"));
-                Assert.Contains("To Go\n6", screen.Replace("\r", ""));
+                Assert.Contains("To Go\n6", screen);
                 app.Do("spin cw 300 6");
                 app.WaitFor("Alert: Set finished");
                 app.Do("answer Start new set");
