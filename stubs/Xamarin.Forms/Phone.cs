@@ -254,7 +254,7 @@ namespace Xamarin.Forms
                     {
                         return Render();
                     }
-                    catch (InvalidOperationException) when (attempt < 5)
+                    catch (Exception) when (attempt < 5)
                     {
                         // a background thread changed the page while it was drawn: draw it again
                     }
