@@ -317,6 +317,12 @@ namespace Xamarin.Forms
             }
         }
 
+        // The elements on screen with that x:Name.
+        static IEnumerable<Element> Named(Page page, string target)
+        {
+            return Visible(page, null).Select(p => p.Key).Where(e => Same(e.XName, target));
+        }
+
         // A touch on the page on screen; the message says why it could not be done, or is null.
         static string Touch(Func<Page, string> touch)
         {
@@ -391,7 +397,7 @@ namespace Xamarin.Forms
         {
             return Touch(page =>
             {
-                foreach (var e in Visible(page, null).Select(p => p.Key).Where(e => Same(e.XName, target)))
+                foreach (var e in Named(page, target))
                 {
                     if (e is Picker picker)
                     {
@@ -425,7 +431,7 @@ namespace Xamarin.Forms
         {
             return Touch(page =>
             {
-                foreach (var e in Visible(page, null).Select(p => p.Key).Where(e => Same(e.XName, target)))
+                foreach (var e in Named(page, target))
                 {
                     if (e is Entry entry)
                     {
