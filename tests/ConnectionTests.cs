@@ -73,6 +73,9 @@ namespace Tests
                 app.Do("answer OK");
                 app.Do("tap Settings");
                 app.WaitFor("Connected to: TopSpin - 1C-2D");
+                // a scan that connects no helmet ends, after 30 s, on "not connected"
+                app.Do("tap Disconnect and Rescan Devices");
+                app.WaitFor("Device not connected", 60);
             }
         }
 
@@ -117,6 +120,7 @@ namespace Tests
                 var screen = app.WaitFor("Alert: Disconnected");
                 Assert.Contains("[Settings]", screen);
                 Assert.Contains("Device not connected", screen);
+                Assert.DoesNotContain("- TopSpin - 0A-0B", screen);
             }
         }
     }

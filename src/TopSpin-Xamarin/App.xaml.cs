@@ -390,7 +390,7 @@ namespace TopSpinApp
 		{
 			try
 			{
-				ObservableCollection<BTListData> tempCol = _deviceList;
+				ObservableCollection<BTListData> tempCol = new ObservableCollection<BTListData>(_deviceList);
 				_deviceList.Clear();
 
 				foreach (BTListData item in tempCol)
@@ -400,8 +400,6 @@ namespace TopSpinApp
 						_deviceList.Add(item);
 					}
 				}
-
-				_deviceList = tempCol;
 			}
 			catch (Exception ex)
 			{
@@ -668,7 +666,7 @@ namespace TopSpinApp
 					{
 						if (!(_deviceList.Any(r => r.DisplayName == tempDevice.DisplayName)))
 						{
-							_deviceList.Add(tempDevice);
+							await Device.InvokeOnMainThreadAsync(() => _deviceList.Add(tempDevice));
 						}
 						else
 						{
@@ -732,8 +730,10 @@ namespace TopSpinApp
 			{
 				if (!_lastDeviceNotFound)
 				{
-					while (!BTSetupFinished)
-					{ }
+					if (!BTSetupFinished)
+					{
+						return true;
+					}
 					
 					SetMainApplication();
 					SetTabPage(1);
@@ -979,7 +979,7 @@ namespace TopSpinApp
 				List<StatsData> StatsDateFilt = new List<StatsData>();
 
 				 eDate = eDate.AddHours(24);
-				 eDate = eDate.Subtract(new TimeSpan(0, 1, 0));
+				 eDate = eDate.Subtract(TimeSpan.FromTicks(1));
 
 				foreach (StatsData s in SessionEntries.ToList().Where(p => p.DateAndTimeCompleted >= sDate && p.DateAndTimeCompleted <= eDate))
 				{
@@ -1185,7 +1185,7 @@ namespace TopSpinApp
 		{
 			// Handle when your app sleeps
 
-			base.OnResume();
+			base.OnSleep();
 		}
 
 		protected override void OnResume()
@@ -1459,7 +1459,7 @@ namespace TopSpinApp
 
 					if (_newConnectAttemps <= 2)
 					{
-						ConnectNewDevice(n, true);
+						return await ConnectNewDevice(n, true);
 					}
 					else if (_newConnectAttemps > 2)
 					{
@@ -2032,7 +2032,7 @@ namespace TopSpinApp
 					}
 				}
 
-				ConnectedDevice = null;
+				ConnectedDevice.Device = null;
 			}
 
 			catch (Exception ex)

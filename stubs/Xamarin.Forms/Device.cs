@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Xamarin.Forms
 {
@@ -22,6 +23,25 @@ namespace Xamarin.Forms
         public static void BeginInvokeOnMainThread(Action action)
         {
             Phone.Post(action);
+        }
+
+        // Runs the action on the main thread; the task ends when it has run.
+        public static Task InvokeOnMainThreadAsync(Action action)
+        {
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Phone.Post(() =>
+            {
+                try
+                {
+                    action();
+                    done.SetResult(true);
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            });
+            return done.Task;
         }
 
         // Runs the callback on the main thread after each interval while it returns true.

@@ -89,7 +89,7 @@ namespace TopSpinApp
                 connectedDevice.Text = "Scanning for devices .";
             });
 
-            App.DeviceList.Clear();
+            await Device.InvokeOnMainThreadAsync(() => App.DeviceList.Clear());
 
             Task.Run(async () => { App.ScanForDevices(); });
 
@@ -146,7 +146,7 @@ namespace TopSpinApp
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    if(connectText == false)
+                    if(connectText == false && App.Connected == false)
                     {
                         connectedDevice.Text = " Device not connected";
                     }
@@ -272,6 +272,7 @@ namespace TopSpinApp
         {
             try
             {
+                BTListData bd = SettingsPage.bd;
                 connectText = true;
 
                 Device.BeginInvokeOnMainThread(() =>
@@ -291,7 +292,8 @@ namespace TopSpinApp
                     
                     if(conn == false)
                     {
-                        App.DeviceList.Remove(bd);
+                        await Device.InvokeOnMainThreadAsync(() => App.DeviceList.Remove(bd));
+                        connectText = false;
 
                         Device.BeginInvokeOnMainThread(() =>
                         {
@@ -341,6 +343,7 @@ namespace TopSpinApp
                     else
                     {
                         connectedDevice.Text = " Connected to: " + bd.DisplayName + "\n Battery: " + batteryLevel + "%";
+                        connectText = false;
                     }
                    
                 });
@@ -349,6 +352,8 @@ namespace TopSpinApp
             }
             catch(Exception ex)
             {
+                connectText = false;
+                Device.BeginInvokeOnMainThread(() => connectedDevice.Text = " Device not connected");
             }
         }
 
