@@ -102,6 +102,12 @@ namespace Tests
             using (var app = new Start())
             {
                 SetUp(app);
+                app.Do("back");
+                app.WaitFor("Alert: End Session");
+                app.Do("answer Yes");
+                app.WaitFor("Start_Routine_Button.png");
+                app.Do("tap startBtn");
+                app.WaitFor("To Go\n10");
                 app.Do("spin cw 300 4");
                 app.WaitFor("To Go\n6");
                 app.Do("helmet off 0A-0B");
@@ -113,7 +119,7 @@ namespace Tests
                 app.WaitFor("Alert: Set finished");
                 app.Do("answer Start new set");
                 app.Do("spin ccw 300 10");
-                app.WaitFor("Session finished");
+                Assert.DoesNotContain("Alert: Direction", app.WaitFor("Session finished"));
                 app.Do("back");
                 Assert.Contains("Session #1", app.Do("tap Stats"));
             }

@@ -911,6 +911,7 @@ namespace TopSpinApp
             {
             }
 
+            App.ReconnectUpdate -= ReconnectEvent;
             App.TrainPageShown = false;
 
             if (Device.RuntimePlatform == Device.iOS && App.ReconnectionInProgress == true)
@@ -1031,6 +1032,7 @@ namespace TopSpinApp
 
                         await Navigation.PopModalAsync();
 
+                        App.ReconnectUpdate -= ReconnectEvent;
                         App.TrainPageShown = false;
                         App.NavigateToSettings();
                         return;
