@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -80,7 +81,7 @@ namespace TopSpinApp
 
         protected override void OnDisappearing()
         {
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == "Android" && Navigation.NavigationStack.LastOrDefault() == this)
                 Navigation.PopAsync();
             base.OnDisappearing();
         }
