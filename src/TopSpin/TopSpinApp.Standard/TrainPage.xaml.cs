@@ -442,7 +442,7 @@ namespace TopSpinApp
 
             string sessionString = "";
 
-            if (String.IsNullOrEmpty(sessionString))
+            if (String.IsNullOrEmpty(sd[0].SessionTitle))
             {
                 sessionString = "Session #" + sd[0].SessionNumber;
             }
@@ -481,7 +481,7 @@ namespace TopSpinApp
 
                             if (RPMValTimer == true && Device.RuntimePlatform != Device.iOS)
                             {
-                                duration = duration - App.ReconnectTimer.Elapsed.Seconds - 1;
+                                duration = duration - (int)App.ReconnectTimer.Elapsed.TotalSeconds - 1;
 
                                 sessionTimer.Elapsed.Subtract(App.ReconnectTimer.Elapsed);
 
