@@ -10,7 +10,7 @@ namespace TopSpinApp
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SetupPage : ContentPage
     {
-        Mutex mLock = new Mutex();
+        SemaphoreSlim mLock = new SemaphoreSlim(1);
         TrainPage pp;
         static bool buttonProcessing;
         public SetupPage(int cw, int rev, int ccw)
@@ -90,10 +90,10 @@ namespace TopSpinApp
             }
             buttonProcessing = true;
             Device.StartTimer(new TimeSpan(0, 0, 0, 1, 500), SetButtonFlag);
-            Mutex mut = new Mutex(false);
+            SemaphoreSlim mut = mLock;
             try
             {
-                mut.WaitOne();
+                await mut.WaitAsync();
                 if (App.TrainPageShown)
                 {
                     return;
@@ -183,7 +183,7 @@ namespace TopSpinApp
             }
             finally
             {
-                mut.ReleaseMutex();
+                mut.Release();
 
             }
 
