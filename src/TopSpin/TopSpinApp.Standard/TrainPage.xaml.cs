@@ -442,7 +442,7 @@ namespace TopSpinApp
 
             string sessionString = "";
 
-            if (String.IsNullOrEmpty(sessionString))
+            if (String.IsNullOrEmpty(sd[0].SessionTitle))
             {
                 sessionString = "Session #" + sd[0].SessionNumber;
             }
@@ -481,7 +481,7 @@ namespace TopSpinApp
 
                             if (RPMValTimer == true && Device.RuntimePlatform != Device.iOS)
                             {
-                                duration = duration - App.ReconnectTimer.Elapsed.Seconds - 1;
+                                duration = duration - (int)App.ReconnectTimer.Elapsed.TotalSeconds - 1;
 
                                 sessionTimer.Elapsed.Subtract(App.ReconnectTimer.Elapsed);
 
@@ -911,6 +911,7 @@ namespace TopSpinApp
             {
             }
 
+            App.ReconnectUpdate -= ReconnectEvent;
             App.TrainPageShown = false;
 
             if (Device.RuntimePlatform == Device.iOS && App.ReconnectionInProgress == true)
@@ -1031,6 +1032,7 @@ namespace TopSpinApp
 
                         await Navigation.PopModalAsync();
 
+                        App.ReconnectUpdate -= ReconnectEvent;
                         App.TrainPageShown = false;
                         App.NavigateToSettings();
                         return;
