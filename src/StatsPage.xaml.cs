@@ -250,6 +250,7 @@ namespace TopSpinApp
                     nextBtn.IsEnabled = false;
                     previousBtn.IsEnabled = false;
                 }
+                else { nextBtn.IsEnabled = true; }
                 // treturns user back to the top of the page
                 SessionScroll.ScrollToAsync(0, 0, false);
                 if (currentView.Count > 0)
@@ -353,6 +354,7 @@ namespace TopSpinApp
                 {
                     pageStack.IsVisible = true;
                     currentView = App.GetLatestSessions();
+                    App.LastSessionDisplayed = false;
                     SetupStatsPage();
                     dateOptions.IsVisible = false;
                 }

@@ -47,6 +47,10 @@ namespace Tests
                 app.Do("answer OK");
                 screen = app.Do("tap cal_icon.png");
                 Assert.Contains("6 - 55", screen);
+                Assert.Contains("1 - 5", app.Do("tap Next >"));
+                app.Do("tap cal_icon.png");
+                app.Do("tap cal_icon.png");
+                Assert.Contains("1 - 5", app.Do("tap Next >"));
             }
         }
 
