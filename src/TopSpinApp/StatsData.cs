@@ -13,6 +13,8 @@ namespace TopSpinApp
             PeakRPM = d.PeakRPM;
             AverageRPM = d.AverageRPM;
             TimeElapsed = d.TimeElapsed;
+            Direction = d.Direction;
+            Revs = d.Revs;
             SessionTitle = "";
             Notes = "";
             HasNotes = false;

@@ -218,7 +218,8 @@ namespace TopSpinApp
                         {
                             Width = new GridLength(1, GridUnitType.Star),
                         };
-                        g.ColumnDefinitions.Add(c2);
+                        if (k == 0)
+                            g.ColumnDefinitions.Add(c2);
                         Label sep = new Label();
                         sep.BackgroundColor = Color.FromRgba(0, 0, 0, 0.2);
                         sep.Text = " ";
@@ -305,7 +306,8 @@ namespace TopSpinApp
                         {
                             Width = new GridLength(1, GridUnitType.Star),
                         };
-                        g.ColumnDefinitions.Add(c2);
+                        if (k == 0)
+                            g.ColumnDefinitions.Add(c2);
                         Label sep = new Label();
                         sep.BackgroundColor = Color.FromRgba(0, 0, 0, 0.2);
                         sep.Text = " ";

@@ -77,7 +77,7 @@ namespace TopSpinApp
             string myString = e1.Text;
             if (myString.Length > 30)
             {
-                myString = myString.Remove(myString.Length -1);
+                myString = myString.Remove(30);
                 e1.Text = myString;
                 Device.BeginInvokeOnMainThread(() 
 					=> this.DisplayAlert("Max length", "Maximum title length is 30 characters", "OK") );
