@@ -250,7 +250,10 @@ namespace TopSpinApp
                     nextBtn.IsEnabled = false;
                     previousBtn.IsEnabled = false;
                 }
-                else { nextBtn.IsEnabled = true; }
+                else
+                {
+                    nextBtn.IsEnabled = true;
+                }
                 // treturns user back to the top of the page
                 SessionScroll.ScrollToAsync(0, 0, false);
                 if (currentView.Count > 0)

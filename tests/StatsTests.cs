@@ -55,6 +55,24 @@ namespace Tests
         }
 
         [Fact]
+        public void PreviousAfterReturningToTheLatestShowsThePageBefore()
+        {
+            var sets = Enumerable.Range(1, 105).Select(n => Start.Set(n, 1, 200, 10, 110 - n));
+            using (var app = new Start(Start.Stored(5, sets.ToArray())))
+            {
+                app.Connect();
+                app.Do("tap Stats");
+                app.Do("tap Next >");
+                Assert.Contains("1 - 5", app.Do("tap Next >"));
+                app.Do("tap cal_icon.png");
+                Assert.Contains("56 - 105", app.Do("tap cal_icon.png"));
+                app.Do("tap Next >");
+                app.Do("tap Next >");
+                Assert.Contains("6 - 55", app.Do("tap < Previous"));
+            }
+        }
+
+        [Fact]
         public void NoSessionsSaysSo()
         {
             using (var app = new Start())

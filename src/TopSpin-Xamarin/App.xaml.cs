@@ -788,6 +788,7 @@ namespace TopSpinApp
 			try
 			{
 				SessionIndexPairs.Clear();
+				LastSessionIndexUsed = 0;
 				LastSessionIdx = 0;
 				int sessionCount = 0;
 				int lastSessionNumFound = 0;
