@@ -90,10 +90,9 @@ namespace TopSpinApp
             }
             buttonProcessing = true;
             Device.StartTimer(new TimeSpan(0, 0, 0, 1, 500), SetButtonFlag);
-            SemaphoreSlim mut = mLock;
             try
             {
-                await mut.WaitAsync();
+                await mLock.WaitAsync();
                 if (App.TrainPageShown)
                 {
                     return;
@@ -183,7 +182,7 @@ namespace TopSpinApp
             }
             finally
             {
-                mut.Release();
+                mLock.Release();
 
             }
 
