@@ -34,7 +34,7 @@ class SpeakerAndScreen : ISimpleAudioPlayer
     {
     }
 
-    public void KeepPageOn(object a)
+    public void KeepPageOn(object page)
     {
         KeptOn = true;
     }
@@ -44,7 +44,7 @@ class SpeakerAndScreen : ISimpleAudioPlayer
         KeptOn = true;
     }
 
-    public bool RemoveScreenFlagsAndroid(object a)
+    public bool RemoveScreenFlagsAndroid(object page)
     {
         KeptOn = false;
         return true;

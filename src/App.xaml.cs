@@ -229,11 +229,11 @@ namespace TopSpinApp
 		{
 			try
 			{
-				ActiveBLEDevice = CrossBluetoothLE.Current.Adapter;
-				ActiveBLEDevice.ScanTimeout = 180000;
-				ActiveBLEDevice.ScanMode = ScanMode.Balanced;
+				ActiveAdapter = CrossBluetoothLE.Current.Adapter;
+				ActiveAdapter.ScanTimeout = 180000;
+				ActiveAdapter.ScanMode = ScanMode.Balanced;
 
-				ActiveBLEDevice.DeviceDiscovered += (s, a) => DeviceFound(s, a);
+				ActiveAdapter.DeviceDiscovered += (s, a) => DeviceFound(s, a);
 
 				IsBLEOn = CrossBluetoothLE.Current.IsOn;
 			}
@@ -762,7 +762,7 @@ namespace TopSpinApp
 			{
 				await StopScanning();
 				await Task.Delay(150);
-				await ActiveBLEDevice.StartScanningForDevicesAsync();
+				await ActiveAdapter.StartScanningForDevicesAsync();
 			}
 			catch (Exception ex)
 			{
@@ -774,7 +774,7 @@ namespace TopSpinApp
 		{
 			try
 			{
-				await App.ActiveBLEDevice.StopScanningForDevicesAsync();
+				await App.ActiveAdapter.StopScanningForDevicesAsync();
 				return true;
 			}
 			catch (Exception ex)
@@ -795,7 +795,7 @@ namespace TopSpinApp
 
 				List<StatsData> fullList = SessionEntries.ToList();
 				fullList.Reverse();
-				List<StatsData> todaysSessions = new List<StatsData>();
+				List<StatsData> pageSessions = new List<StatsData>();
 
 				foreach (StatsData s in fullList)
 				{
@@ -805,15 +805,15 @@ namespace TopSpinApp
 						lastSessionNumFound = s.SessionNumber;
 					}
 
-					if (todaysSessions.Count > 0)
+					if (pageSessions.Count > 0)
 					{
-						if (lastSessionNumFound == todaysSessions[todaysSessions.Count - 1].SessionNumber)
+						if (lastSessionNumFound == pageSessions[pageSessions.Count - 1].SessionNumber)
 						{
 							continue;
 						}
 						else
 						{
-							todaysSessions.Add(s);
+							pageSessions.Add(s);
 
 							if (sessionCount == 50)
 							{
@@ -824,7 +824,7 @@ namespace TopSpinApp
 					}
 					else
 					{
-						todaysSessions.Add(s);
+						pageSessions.Add(s);
 
 						if (sessionCount == 50)
 						{
@@ -834,14 +834,14 @@ namespace TopSpinApp
 					}
 				}
 
-				if (todaysSessions.Count > 0)
+				if (pageSessions.Count > 0)
 				{
-					LastSessionReturned = todaysSessions[todaysSessions.Count - 1].SessionNumber;
-					todaysSessions = todaysSessions.OrderBy(s => s.DateAndTimeCompleted).ToList();
-					todaysSessions.Reverse();
+					LastSessionReturned = pageSessions[pageSessions.Count - 1].SessionNumber;
+					pageSessions = pageSessions.OrderBy(s => s.DateAndTimeCompleted).ToList();
+					pageSessions.Reverse();
 				}
 
-				return todaysSessions;
+				return pageSessions;
 			}
 			catch (Exception ex)
 			{
@@ -859,7 +859,7 @@ namespace TopSpinApp
 
 				List<StatsData> fullList = SessionEntries.ToList();
 				fullList.Reverse();
-				List<StatsData> todaysSessions = new List<StatsData>();
+				List<StatsData> pageSessions = new List<StatsData>();
 				int idxStart = 0;
 				
 				if (dir == 1 && LastSessionIndexUsed > 0)
@@ -916,15 +916,15 @@ namespace TopSpinApp
 							lastSessionNumFound = fullList[i].SessionNumber;
 						}
 
-						if (todaysSessions.Count > 0)
+						if (pageSessions.Count > 0)
 						{
-							if (lastSessionNumFound == todaysSessions[todaysSessions.Count - 1].SessionNumber) 
+							if (lastSessionNumFound == pageSessions[pageSessions.Count - 1].SessionNumber) 
 							{
 								continue;
 							}
 							else
 							{
-								todaysSessions.Add(fullList[i]);
+								pageSessions.Add(fullList[i]);
 
 								if (sessionCount == 50)
 								{
@@ -935,7 +935,7 @@ namespace TopSpinApp
 						}
 						else
 						{
-							todaysSessions.Add(fullList[i]);
+							pageSessions.Add(fullList[i]);
 
 							if (sessionCount == 50)
 							{
@@ -945,7 +945,7 @@ namespace TopSpinApp
 						}
 					}
 				}
-				LastSessionReturned = todaysSessions[todaysSessions.Count - 1].SessionNumber;
+				LastSessionReturned = pageSessions[pageSessions.Count - 1].SessionNumber;
 
 				if (dir == 0)
 				{
@@ -960,10 +960,10 @@ namespace TopSpinApp
 					LastSessionDisplayed = true;
 				}
 
-				todaysSessions = todaysSessions.OrderBy(s => s.DateAndTimeCompleted).ToList();
-				todaysSessions.Reverse();
+				pageSessions = pageSessions.OrderBy(s => s.DateAndTimeCompleted).ToList();
+				pageSessions.Reverse();
 
-				return todaysSessions;
+				return pageSessions;
 			}
 			catch (Exception ex)
 			{
@@ -1193,7 +1193,7 @@ namespace TopSpinApp
 		{
 		}
 		
-		public static IAdapter ActiveBLEDevice
+		public static IAdapter ActiveAdapter
 		{
 			get { return _activeAdapter; }
 			private set { _activeAdapter = value; }
@@ -1380,7 +1380,7 @@ namespace TopSpinApp
 		public static Func<SimpleAudio.ISimpleAudioPlayer> CreateAudioPlayer { get; set; }
 
 		public static CancellationToken ConnectCancel;
-		public static CancellationTokenSource cCan;
+		public static CancellationTokenSource ConnectCancelSource;
 		public static async Task<bool> ConnectNewDevice(BTListData n, bool retry)
 		{
 			try
@@ -1393,8 +1393,8 @@ namespace TopSpinApp
 				{
 					try
 					{
-						await ActiveBLEDevice.DisconnectDeviceAsync(ConnectedDevice.Device);
-						await ActiveBLEDevice.DisconnectDeviceAsync(n.Device);
+						await ActiveAdapter.DisconnectDeviceAsync(ConnectedDevice.Device);
+						await ActiveAdapter.DisconnectDeviceAsync(n.Device);
 					}
 					catch (Exception ex)
 					{ }
@@ -1403,13 +1403,13 @@ namespace TopSpinApp
 				}
 				else
 				{
-					ActiveBLEDevice.ScanTimeout = 45000;
+					ActiveAdapter.ScanTimeout = 45000;
 				}
 
 				Connected = false;
 
-				cCan = new CancellationTokenSource();
-				ConnectCancel = cCan.Token;
+				ConnectCancelSource = new CancellationTokenSource();
+				ConnectCancel = ConnectCancelSource.Token;
 
 				// handle case where connection doesn't finish
 				if (Device.RuntimePlatform == "iOS")
@@ -1417,7 +1417,7 @@ namespace TopSpinApp
 					Device.StartTimer(TimeSpan.FromSeconds(11), CheckConnectionSuccess);
 				}
 
-				await ActiveBLEDevice.ConnectToDeviceAsync(n.Device, default(ConnectParameters), ConnectCancel);
+				await ActiveAdapter.ConnectToDeviceAsync(n.Device, default(ConnectParameters), ConnectCancel);
 
 				ConnectedDevice = n;
 				FirstConnection = false;
@@ -1482,7 +1482,7 @@ namespace TopSpinApp
 			{
 				if (!Connected)
 				{
-					cCan.Cancel();
+					ConnectCancelSource.Cancel();
 
 					ScanForDevices();
 				}
@@ -1580,7 +1580,7 @@ namespace TopSpinApp
 				RedoSetupOnce = true;
 				ReconnectSetupFinished = false;
 
-				ActiveBLEDevice.ScanMode = ScanMode.LowLatency;
+				ActiveAdapter.ScanMode = ScanMode.LowLatency;
 				
 				PerformAutoConnect = true;
 				Connected = false;
@@ -1629,7 +1629,7 @@ namespace TopSpinApp
 				RedoSetupOnce = true;
 				ReconnectSetupFinished = false;
 
-				ActiveBLEDevice.ScanMode = ScanMode.LowLatency;
+				ActiveAdapter.ScanMode = ScanMode.LowLatency;
 
 				PerformAutoConnect = true;
 				Connected = false;
@@ -1699,7 +1699,7 @@ namespace TopSpinApp
 						ReconnectTimersRunning++;
 						RedoSetupOnce = true;
 
-						ActiveBLEDevice.ScanMode = ScanMode.LowLatency;
+						ActiveAdapter.ScanMode = ScanMode.LowLatency;
 						ReconnectSetupFinished = false;
 						PerformAutoConnect = true;
 						Connected = false;
@@ -1765,7 +1765,7 @@ namespace TopSpinApp
 			{
 				if (Device.RuntimePlatform == "Android")
 				{
-					await ActiveBLEDevice.StopScanningForDevicesAsync();
+					await ActiveAdapter.StopScanningForDevicesAsync();
 
 					IList<IService> services = await ConnectedDevice.Device.GetServicesAsync();
 					_characteristics = null;
@@ -1781,7 +1781,7 @@ namespace TopSpinApp
                 
 				else if (Device.RuntimePlatform == "iOS")
 				{
-					await ActiveBLEDevice.StopScanningForDevicesAsync();
+					await ActiveAdapter.StopScanningForDevicesAsync();
 
 					IList<IService> services = await ConnectedDevice.Device.GetServicesAsync();
 					_characteristics = null;
@@ -1818,7 +1818,7 @@ namespace TopSpinApp
 			return false;
 		}
 		
-		public static void BeingSession()
+		public static void BeginSession()
 		{
 			try
 			{
@@ -1961,18 +1961,18 @@ namespace TopSpinApp
 
 					if (TrainPageShown)
 					{
-						TrainPage mTemp;
+						TrainPage trainPage;
 						if (Device.RuntimePlatform == "Android")
 						{
-							mTemp = Application.Current.MainPage.Navigation.ModalStack[0] as TrainPage;
+							trainPage = Application.Current.MainPage.Navigation.ModalStack[0] as TrainPage;
 						}
 						else
 						{
-							mTemp = (Application.Current.MainPage.Navigation.ModalStack[0] as NavigationPage).CurrentPage as TrainPage;
+							trainPage = (Application.Current.MainPage.Navigation.ModalStack[0] as NavigationPage).CurrentPage as TrainPage;
 						}
 
-						mTemp.canClose = true;
-						mTemp.TerminateAndPop();
+						trainPage.canClose = true;
+						trainPage.TerminateAndPop();
 					}
 				}
 				catch (Exception ex)
@@ -2029,7 +2029,7 @@ namespace TopSpinApp
 				{
 					if(ConnectedDevice.Device != null)
 					{
-						await ActiveBLEDevice.DisconnectDeviceAsync(ConnectedDevice.Device);
+						await ActiveAdapter.DisconnectDeviceAsync(ConnectedDevice.Device);
 					}
 				}
 

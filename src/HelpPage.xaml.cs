@@ -29,41 +29,41 @@ namespace TopSpinApp
 
             InitializeComponent();
 
-            List<SomeClass> helpList = new List<SomeClass>();
-            btList.ItemsSource = helpList;
-            SomeClass someClass1 = new SomeClass();
-            SomeClass someClass2 = new SomeClass();
-            SomeClass someClass3 = new SomeClass();
-            SomeClass someClass4 = new SomeClass();
-            someClass1.MyString = "Connecting to Helmet";
-            someClass1.Idx = 1;
+            List<HelpTopic> helpList = new List<HelpTopic>();
+            topicList.ItemsSource = helpList;
+            HelpTopic topic1 = new HelpTopic();
+            HelpTopic topic2 = new HelpTopic();
+            HelpTopic topic3 = new HelpTopic();
+            HelpTopic topic4 = new HelpTopic();
+            topic1.Title = "Connecting to Helmet";
+            topic1.Idx = 1;
             
-            someClass2.MyString = "Routine Settings and Training";
-            someClass2.Idx = 2;
+            topic2.Title = "Routine Settings and Training";
+            topic2.Idx = 2;
             
-            someClass3.MyString = "Statistics";
-            someClass3.Idx = 3;
+            topic3.Title = "Statistics";
+            topic3.Idx = 3;
             
-            someClass4.MyString = "Miscellaneous";
-            someClass4.Idx = 4;
+            topic4.Title = "Miscellaneous";
+            topic4.Idx = 4;
             
 
-            helpList.Add(someClass1);
-            helpList.Add(someClass2);
-            helpList.Add(someClass3);
-            helpList.Add(someClass4);
+            helpList.Add(topic1);
+            helpList.Add(topic2);
+            helpList.Add(topic3);
+            helpList.Add(topic4);
             
-            this.btList.ItemSelected += new EventHandler<SelectedItemChangedEventArgs>(HelpSelected);
+            this.topicList.ItemSelected += new EventHandler<SelectedItemChangedEventArgs>(HelpSelected);
             tb.Clicked += version_ClickedAsync;
         }
-        public class SomeClass
+        public class HelpTopic
         {
-            private string myString;
+            private string _title;
             private int _idx;
-            public string MyString
+            public string Title
             {
-                set { myString = value; }
-                get { return myString; }
+                set { _title = value; }
+                get { return _title; }
             }
 
             public int Idx
@@ -94,8 +94,8 @@ namespace TopSpinApp
         {
             try
             {
-                if (btList.SelectedItem == null) return;
-                SomeClass selected = e.SelectedItem as SomeClass;
+                if (topicList.SelectedItem == null) return;
+                HelpTopic selected = e.SelectedItem as HelpTopic;
                 if (selected.Idx == 1)
                 {
                     helpText.Children.Clear();
@@ -194,7 +194,7 @@ namespace TopSpinApp
                 }
             }
             catch (Exception) {
-                btList.SelectedItem = null;
+                topicList.SelectedItem = null;
                 return;
             }
         }

@@ -71,14 +71,14 @@ namespace TopSpinApp
 
         void titleField_TextChanged(object sender, TextChangedEventArgs e)
         {
-            Entry e1 = sender as Entry;
+            Entry entry = sender as Entry;
 
             // cap session title at 30 chars
-            string myString = e1.Text;
-            if (myString.Length > 30)
+            string title = entry.Text;
+            if (title.Length > 30)
             {
-                myString = myString.Remove(30);
-                e1.Text = myString;
+                title = title.Remove(30);
+                entry.Text = title;
                 Device.BeginInvokeOnMainThread(() 
 					=> this.DisplayAlert("Max length", "Maximum title length is 30 characters", "OK") );
             }

@@ -11,7 +11,7 @@ namespace TopSpinApp
     public partial class SetupPage : ContentPage
     {
         SemaphoreSlim mLock = new SemaphoreSlim(1);
-        TrainPage pp;
+        TrainPage trainPage;
         static bool buttonProcessing;
         public SetupPage(int cw, int rev, int ccw)
         {
@@ -82,7 +82,7 @@ namespace TopSpinApp
             return true;
         }
 
-        async void Button_AnswerClick(object sender, EventArgs e)
+        async void startBtn_Clicked(object sender, EventArgs e)
         {
             if (buttonProcessing)
             {
@@ -151,8 +151,8 @@ namespace TopSpinApp
                     App.NavigateToSettings();
                     return;
                 }
-                pp = null;
-                pp = new TrainPage(Convert.ToInt32(revLabel.Text), Convert.ToInt32(cwLabel.Text), Convert.ToInt32(ccwLabel.Text), false);
+                trainPage = null;
+                trainPage = new TrainPage(Convert.ToInt32(revLabel.Text), Convert.ToInt32(cwLabel.Text), Convert.ToInt32(ccwLabel.Text), false);
                 if (App.ConnectedDevice.Device.State == DeviceState.Disconnected)
                 {
                     Device.BeginInvokeOnMainThread(() =>
@@ -160,18 +160,18 @@ namespace TopSpinApp
                             DisplayAlert("Connect to helmet", "The connection to the helmet has been lost, please reconnect", "OK");
                         });
                     App.Connected = false;
-                    pp = null;
+                    trainPage = null;
                     App.NavigateToSettings();
                     return;
                 }
                 if (Device.RuntimePlatform == Device.Android)
                 {
 
-                    await Navigation.PushModalAsync(pp);
+                    await Navigation.PushModalAsync(trainPage);
                 }
                 else
                 {
-                    await Navigation.PushModalAsync(new NavigationPage(pp));
+                    await Navigation.PushModalAsync(new NavigationPage(trainPage));
                 }
                 App.TrainPageShown = true;
             }

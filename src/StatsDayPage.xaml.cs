@@ -40,7 +40,7 @@ namespace TopSpinApp
             cwBP.FontSize = dpi / 21; cwBT.FontSize = dpi / 21; cwAP.FontSize = dpi / 21; cwAT.FontSize = dpi / 21;
             ccwBP.FontSize = dpi / 21; ccwBT.FontSize = dpi / 21; ccwAP.FontSize = dpi / 21; ccwAT.FontSize = dpi / 21;
             bp.FontSize = dpi / 26; bt.FontSize = dpi / 26; ap.FontSize = dpi / 26; at.FontSize = dpi / 26;
-            wwww.FontSize = dpi / 21; cccc.FontSize = dpi / 21;
+            cwLbl.FontSize = dpi / 21; ccwLbl.FontSize = dpi / 21;
             App.ResetIdleTimer();  //reset idle timer
 		    
             closeBtn.Clicked += (sender,e) =>{
@@ -107,8 +107,8 @@ namespace TopSpinApp
                 if (cwDat.Count > 0)
                 {
                     swings = cwDat[0].Revs * cwDat.Count;
-                    foreach (var bb in cwDat)
-                        tim = tim + bb.TimeElapsed;
+                    foreach (var stat in cwDat)
+                        tim = tim + stat.TimeElapsed;
                     max = cwDat.Max(s => s.PeakRPM);
                     avgRpm = ((double)(swings)) / tim * 60;
                     bestTim = cwDat.Min(s => s.TimeElapsed);
@@ -118,8 +118,8 @@ namespace TopSpinApp
                 {
                     swings = ccwDat[0].Revs * ccwDat.Count;
                     tim = 0;
-                    foreach (var bb in ccwDat)
-                        tim = tim + bb.TimeElapsed;
+                    foreach (var stat in ccwDat)
+                        tim = tim + stat.TimeElapsed;
                     cMax = ccwDat.Max(s => s.PeakRPM);
                     cAvgRpm = ((double)(swings)) / tim * 60;
                     cBestTim = ccwDat.Min(s => s.TimeElapsed);

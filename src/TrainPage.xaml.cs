@@ -1006,7 +1006,7 @@ namespace TopSpinApp
                 try
                 {
                    
-                    App.BeingSession();
+                    App.BeginSession();
 
                     App.Characteristics[Direction].ValueUpdated += ReceiveDirectionChange;
                     await App.Characteristics[Direction].StartUpdatesAsync();
@@ -1047,7 +1047,7 @@ namespace TopSpinApp
             {
                 try
                 {
-                    App.BeingSession();
+                    App.BeginSession();
 
                     App.Characteristics[Direction].ValueUpdated -= ReceiveDirectionChange;
                     App.Characteristics[RPM].ValueUpdated -= ReceiveRPMValue;
@@ -1088,7 +1088,7 @@ namespace TopSpinApp
                     await App.Characteristics[Direction].StopUpdatesAsync();
                     App.StopData();
 
-                    App.BeingSession();
+                    App.BeginSession();
 
                     App.Characteristics[Direction].ValueUpdated += ReceiveDirectionChange;
                     await App.Characteristics[Direction].StartUpdatesAsync();

@@ -12,7 +12,7 @@ namespace SimpleAudio
 
 		void Stop();
 
-        void KeepPageOn(object a);
+        void KeepPageOn(object page);
 
         void KeepScreenOnIOS();
 
@@ -20,7 +20,7 @@ namespace SimpleAudio
 
         string GetIOSBundlePath();
 
-        bool RemoveScreenFlagsAndroid(object a);
+        bool RemoveScreenFlagsAndroid(object page);
 
         bool RemoveScreenFlagIOS();
     }
