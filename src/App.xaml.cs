@@ -233,7 +233,7 @@ namespace TopSpinApp
 				ActiveAdapter.ScanTimeout = 180000;
 				ActiveAdapter.ScanMode = ScanMode.Balanced;
 
-				ActiveAdapter.DeviceDiscovered += (s, a) => DeviceFound(s, a);
+				ActiveAdapter.DeviceDiscovered += DeviceFound;
 
 				IsBLEOn = CrossBluetoothLE.Current.IsOn;
 			}
@@ -881,7 +881,7 @@ namespace TopSpinApp
 
 					if (!SessionIndexPairs.Contains(newPair))
 					{
-						SessionIndexPairs.Add(new Tuple<int, int>(idxStart, LastSessionReturned));
+						SessionIndexPairs.Add(newPair);
 					}
 				}
 				else if (dir == 2 && SessionIndexPairs.Count > 0)
@@ -1044,12 +1044,6 @@ namespace TopSpinApp
 		private static bool IdleTimerStarted = false;
 		public static async void SetMainPage()
 		{
-			if(ActiveUser !=null)
-			{
-				_ = ActiveUser.PreferredCW > 0 ? ActiveUser.PreferredCW : 5;
-				_ = ActiveUser.PreferredCCW > 0 ? ActiveUser.PreferredCCW : 5;
-				_ = ActiveUser.PreferredRevs > 0 ? ActiveUser.PreferredRevs : 50;
-			}           
 			try
 			{
 				if (Device.RuntimePlatform == "Android")
@@ -1075,17 +1069,16 @@ namespace TopSpinApp
 
 			if (ActiveUser != null)
 			{
-				iCW = (int)(ActiveUser.PreferredCW > 0 ? ActiveUser.PreferredCW : 5);
-				iCCW = (int)(ActiveUser.PreferredCCW > 0 ? ActiveUser.PreferredCCW : 5);
-				iRevs = (int)(ActiveUser.PreferredRevs > 0 ? ActiveUser.PreferredRevs : 50);
+				iCW = ActiveUser.PreferredCW > 0 ? ActiveUser.PreferredCW : 5;
+				iCCW = ActiveUser.PreferredCCW > 0 ? ActiveUser.PreferredCCW : 5;
+				iRevs = ActiveUser.PreferredRevs > 0 ? ActiveUser.PreferredRevs : 50;
 			}
 
 			_connectSplashShown = false;
 
 			if (Device.RuntimePlatform == "Android")
 			{
-				Page setupP = new SetupPage(iCW, iRevs, iCCW);
-				NavigationPage navSetup = new NavigationPage(setupP) { Title = "Train", Icon = null };
+				NavigationPage navSetup = new NavigationPage(new SetupPage(iCW, iRevs, iCCW)) { Title = "Train", Icon = null };
 
 				NavigationPage navStats = new NavigationPage(new StatsPage(GetLatestSessions())) { Title = "Stats", Icon = null };
 				NavigationPage navSettings = new NavigationPage(new SettingsPage()) { Title = "Settings", Icon = null };
@@ -1125,13 +1118,11 @@ namespace TopSpinApp
 
 			if (SkipClicked)
 			{
-				int send = 2;
-				t.CurrentPage = t.Children[send];
+				t.CurrentPage = t.Children[2];
 			}
 			else
 			{
-				int send = 1;
-				t.CurrentPage = t.Children[send];
+				t.CurrentPage = t.Children[1];
 			}
 		}
 
@@ -1899,7 +1890,7 @@ namespace TopSpinApp
 					value = await _characteristics[3].ReadAsync();
 				}
 
-				int val = Int32.Parse(value[0].ToString());
+				int val = value[0];
 
 				if (val > 0)
 				{

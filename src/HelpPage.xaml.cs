@@ -53,7 +53,7 @@ namespace TopSpinApp
             helpList.Add(topic3);
             helpList.Add(topic4);
             
-            this.topicList.ItemSelected += new EventHandler<SelectedItemChangedEventArgs>(HelpSelected);
+            this.topicList.ItemSelected += HelpSelected;
             tb.Clicked += version_ClickedAsync;
         }
         public class HelpTopic

@@ -24,11 +24,11 @@ namespace TopSpinApp
                 seshNumLbl.Text = "Session #" + session.SessionNumber; 
                 if (!String.IsNullOrEmpty(session.SessionTitle))
                 {
-                    titleField.Text = (session.SessionTitle);
+                    titleField.Text = session.SessionTitle;
                 }
                 if (!String.IsNullOrEmpty(session.Notes))
                 {
-                    notesField.Text = (session.Notes);
+                    notesField.Text = session.Notes;
                 }
 
             }

@@ -41,7 +41,7 @@ namespace TopSpinApp
             btList.ItemsSource = App.DeviceList;
             dpi = App.DeviceDPI;
 
-            connectedDevice.FontSize = (float)((dpi / 19));
+            connectedDevice.FontSize = dpi / 19;
 
             if (App.ConnectedDeviceName != null)
             {
@@ -65,7 +65,7 @@ namespace TopSpinApp
 
             btSearchBtn.VerticalOptions = layoutOptions;
             Grid.SetRow(btSearchBtn, 3);
-            ((this.stackMain.Children[0]) as Grid).Children.Add(btSearchBtn);
+            (stackMain.Children[0] as Grid).Children.Add(btSearchBtn);
 
             App.ConnEvent += ConnEvent;
             App.BatteryLevelUpdate += BattLvlEvent;
@@ -280,11 +280,9 @@ namespace TopSpinApp
                     connectedDevice.Text = " Please wait, connecting. . . ";
                 });
                 
-                bool conn = false;
-
                 App.BatteryLevel = 0;
 
-                conn = await App.ConnectNewDevice(bd, false);
+                bool conn = await App.ConnectNewDevice(bd, false);
 
                 if (conn == false)
                 {
@@ -305,7 +303,6 @@ namespace TopSpinApp
                     }
                 }
 
-                App.ConnectedDevice = null;
                 App.ConnectedDevice = bd;
 
                 Device.BeginInvokeOnMainThread(() =>

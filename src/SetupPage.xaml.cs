@@ -39,12 +39,12 @@ namespace TopSpinApp
             }
             else
             {
-                CCWSetsLbl.FontSize = (double)(deviceDPI / 22);
-                CWSetsLbl.FontSize = (double)(deviceDPI / 22);
-                REVLbl.FontSize = (double)(deviceDPI / 22);
-                ccwLabel.FontSize = (double)(deviceDPI / 12);
-                cwLabel.FontSize = (double)(deviceDPI / 12);
-                revLabel.FontSize = (double)(deviceDPI / 12);
+                CCWSetsLbl.FontSize = deviceDPI / 22;
+                CWSetsLbl.FontSize = deviceDPI / 22;
+                REVLbl.FontSize = deviceDPI / 22;
+                ccwLabel.FontSize = deviceDPI / 12;
+                cwLabel.FontSize = deviceDPI / 12;
+                revLabel.FontSize = deviceDPI / 12;
             }
 
             cwLabel.Text = cw.ToString();
@@ -151,7 +151,6 @@ namespace TopSpinApp
                     App.NavigateToSettings();
                     return;
                 }
-                trainPage = null;
                 trainPage = new TrainPage(Convert.ToInt32(revLabel.Text), Convert.ToInt32(cwLabel.Text), Convert.ToInt32(ccwLabel.Text), false);
                 if (App.ConnectedDevice.Device.State == DeviceState.Disconnected)
                 {

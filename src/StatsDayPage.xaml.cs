@@ -110,7 +110,7 @@ namespace TopSpinApp
                     foreach (var stat in cwDat)
                         tim = tim + stat.TimeElapsed;
                     max = cwDat.Max(s => s.PeakRPM);
-                    avgRpm = ((double)(swings)) / tim * 60;
+                    avgRpm = swings / tim * 60;
                     bestTim = cwDat.Min(s => s.TimeElapsed);
                     avgTim = cwDat.Average(s => s.TimeElapsed);
                 }
@@ -121,7 +121,7 @@ namespace TopSpinApp
                     foreach (var stat in ccwDat)
                         tim = tim + stat.TimeElapsed;
                     cMax = ccwDat.Max(s => s.PeakRPM);
-                    cAvgRpm = ((double)(swings)) / tim * 60;
+                    cAvgRpm = swings / tim * 60;
                     cBestTim = ccwDat.Min(s => s.TimeElapsed);
                     cAvgTim = ccwDat.Average(s => s.TimeElapsed);
                 }

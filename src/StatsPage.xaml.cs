@@ -29,9 +29,9 @@ namespace TopSpinApp
             currentView = sd;
 
             dpi = App.DeviceDPI;
-            pickStartLbl.FontSize = (double)(dpi / 19f);
-            pickEndLbl.FontSize = (double)(dpi / 19f);
-            sessionRangeText.FontSize = (double)(dpi / 16f);
+            pickStartLbl.FontSize = dpi / 19f;
+            pickEndLbl.FontSize = dpi / 19f;
+            sessionRangeText.FontSize = dpi / 16f;
 
             if (sd.Count == 0)
             {
@@ -80,16 +80,16 @@ namespace TopSpinApp
                     {
                         label1.Text = "Session #" + data.SessionNumber;
                     }
-                    label1.FontSize = (double)(dpi / 21f);
+                    label1.FontSize = dpi / 21f;
                     label1.FontAttributes = FontAttributes.Bold;
                     
                     Label label2 = new Label();
                     label2.Text = data.DateAndTimeCompleted.ToLocalTime().ToString("yyyy-MM-dd") + " | " + data.DateAndTimeCompleted.ToLocalTime().ToString("hh:mm:ss tt");
-                    label2.FontSize = (double)(dpi / 26f);
+                    label2.FontSize = dpi / 26f;
 
                     Label label3 = new Label();
                     label3.Text = "Peak RPM: " + data.PeakRPM;
-                    label3.FontSize = (double)(dpi / 26f);
+                    label3.FontSize = dpi / 26f;
                     innerFrame.Children.Add(label1);
                     innerFrame.Children.Add(label2);
                     innerFrame.Children.Add(label3);
@@ -184,16 +184,16 @@ namespace TopSpinApp
                     {
                         label1.Text = "Session #" + data.SessionNumber;
                     }
-                    label1.FontSize = (double)(dpi / 21f);
+                    label1.FontSize = dpi / 21f;
                     label1.FontAttributes = FontAttributes.Bold;
 
                     Label label2 = new Label();
                     label2.Text = data.DateAndTimeCompleted.ToLocalTime().ToString("yyyy-MM-dd") + " | " + data.DateAndTimeCompleted.ToLocalTime().ToString("hh:mm:ss tt");
-                    label2.FontSize = (double)(dpi / 26f);
+                    label2.FontSize = dpi / 26f;
 
                     Label label3 = new Label();
                     label3.Text = "Peak RPM: " + data.PeakRPM;
-                    label3.FontSize = (double)(dpi / 26f);
+                    label3.FontSize = dpi / 26f;
                     innerFrame.Children.Add(label1);
                     innerFrame.Children.Add(label2);
                     innerFrame.Children.Add(label3);
@@ -270,7 +270,7 @@ namespace TopSpinApp
 
         void OnTapped(object sender, EventArgs e)
         {
-            Label tempLabel = ((((((sender as Frame).Content as Grid).Children[0] as StackLayout).Children[0]) as Label));
+            Label tempLabel = (((sender as Frame).Content as Grid).Children[0] as StackLayout).Children[0] as Label;
 
             App.StatsPageShown = true;
             List<StatsData> t = App.GetSessionsByNumber(int.Parse(Regex.Match(tempLabel.Text, @"\d+").Value));

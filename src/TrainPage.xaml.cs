@@ -276,7 +276,7 @@ namespace TopSpinApp
 
             #endregion
 
-            timer.Text = (sessionTimer.Elapsed.Seconds).ToString();
+            timer.Text = sessionTimer.Elapsed.Seconds.ToString();
 
             App.ReconnectUpdate += ReconnectEvent;
 
@@ -542,8 +542,7 @@ namespace TopSpinApp
             #region TimerFixIOSScan
             if (Device.RuntimePlatform == Device.iOS && addEndTimer == true)
             {
-                var timeElasped = sessionTimer.Elapsed.Add(TimeSpan.FromSeconds(timeToAdd));
-                sD.TimeElapsed = timeElasped.TotalSeconds;
+                sD.TimeElapsed = sessionTimer.Elapsed.Add(TimeSpan.FromSeconds(timeToAdd)).TotalSeconds;
                 addEndTimer = false;
             }
             else
@@ -663,12 +662,9 @@ namespace TopSpinApp
                         tempdir = "CCW";
                     }
 
-                    bool alertResult = false;
-
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        var alertRes = await DisplayAlert("Set finished", string.Format("Peak RPM: {0} {1}Time: {2}{3}Direction of next set: {4}", peakRPM, Environment.NewLine, sessionTimer.Elapsed.ToString(@"mm\:ss"), Environment.NewLine, tempdir), null, "Start new set");
-                        alertResult = alertRes;
+                        var alertResult = await DisplayAlert("Set finished", string.Format("Peak RPM: {0} {1}Time: {2}{3}Direction of next set: {4}", peakRPM, Environment.NewLine, sessionTimer.Elapsed.ToString(@"mm\:ss"), Environment.NewLine, tempdir), null, "Start new set");
 
                         peakRPM = 0;
 
@@ -1120,7 +1116,6 @@ namespace TopSpinApp
         private async void DoNeedleCheck()
         {
             int lastRPMCnt = 0;
-            string zero = "0";
 
             try
             {
@@ -1131,7 +1126,7 @@ namespace TopSpinApp
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             needle.Value = 0;
-                            rpmNum.Text = zero;
+                            rpmNum.Text = "0";
                         });
                     }
                     lastRPMCnt = rpmStore.Count;
@@ -1172,7 +1167,7 @@ namespace TopSpinApp
                         sessionTimer.Reset();
                         sessionTimer.Elapsed.Add(TimeSpan.FromSeconds(CurrentSession.TimerVal));
 
-                        var x = Task.Factory.StartNew(() =>
+                        Task.Factory.StartNew(() =>
                         {
                             TimerTick();
                         });
@@ -1194,7 +1189,7 @@ namespace TopSpinApp
 
                         sessionTimer.Reset();
 
-                        var x = Task.Factory.StartNew(() =>
+                        Task.Factory.StartNew(() =>
                         {
                             TimerTick();
                         });
@@ -1210,7 +1205,6 @@ namespace TopSpinApp
                     }
                     catch (Exception)
                     {
-                        var modalStack = Navigation.ModalStack;
                     }
 
                     Device.BeginInvokeOnMainThread(() =>
@@ -1267,7 +1261,7 @@ namespace TopSpinApp
         {
             try
             {
-                int incomingValue = Convert.ToInt32(args.Characteristic.Value[0]);
+                int incomingValue = args.Characteristic.Value[0];
 
                 if (incomingValue == shouldGo)
                 {
