@@ -127,7 +127,7 @@ namespace TopSpinApp
 					SchemaVersion = CurrentSchemaVersion,
 					MigrationCallback = (migration, oldVersion) =>
 					{
-						if (oldVersion < 5)
+						if (oldVersion < CurrentSchemaVersion)
 						{
 							noteBoolUpdate = true;
 						}
@@ -357,14 +357,14 @@ namespace TopSpinApp
 
 					if (TrainPageShown)
 					{
-						if (Device.RuntimePlatform == "iOS")
+						if (Device.RuntimePlatform == Device.iOS)
 						{
 							var nvPage = Current.MainPage.Navigation.ModalStack[0] as NavigationPage;
 							(nvPage.CurrentPage as TrainPage).destroyTime = true;
 							(nvPage.CurrentPage as TrainPage).canClose = true;
 							(nvPage.CurrentPage as TrainPage).TerminateAndPop();
 						}
-						else if (Device.RuntimePlatform == "Android") {
+						else if (Device.RuntimePlatform == Device.Android) {
 							(Current.MainPage.Navigation.ModalStack[0] as TrainPage).destroyTime = true;
 							(Current.MainPage.Navigation.ModalStack[0] as TrainPage).canClose = true;
 							(Current.MainPage.Navigation.ModalStack[0] as TrainPage).TerminateAndPop();
@@ -643,7 +643,7 @@ namespace TopSpinApp
 				{
 					BTListData tempDevice = new BTListData();
 
-					if (Device.RuntimePlatform == "iOS")
+					if (Device.RuntimePlatform == Device.iOS)
 					{
 						if (a.Device.AdvertisementRecords.Count == 3)
 						{
@@ -656,7 +656,7 @@ namespace TopSpinApp
 							"TopSpin - " + BitConverter.ToString(a.Device.AdvertisementRecords[0].Data).Substring(9));
 						}
 					}
-					else if (Device.RuntimePlatform == "Android")
+					else if (Device.RuntimePlatform == Device.Android)
 					{
                         tempDevice = new BTListData(a.Device, 
 						"TopSpin - " + BitConverter.ToString(a.Device.AdvertisementRecords[1].Data).Substring(9));
@@ -1046,12 +1046,12 @@ namespace TopSpinApp
 		{
 			try
 			{
-				if (Device.RuntimePlatform == "Android")
+				if (Device.RuntimePlatform == Device.Android)
 				{
 					Current.MainPage = new NavigationPage(new ConnectionSplash());
 				}
 
-				if (Device.RuntimePlatform == "iOS")
+				if (Device.RuntimePlatform == Device.iOS)
 				{
 					Current.MainPage = new NavigationPage(new ConnectionSplash());
 				}		
@@ -1076,7 +1076,7 @@ namespace TopSpinApp
 
 			_connectSplashShown = false;
 
-			if (Device.RuntimePlatform == "Android")
+			if (Device.RuntimePlatform == Device.Android)
 			{
 				NavigationPage navSetup = new NavigationPage(new SetupPage(iCW, iRevs, iCCW)) { Title = "Train", Icon = null };
 
@@ -1097,7 +1097,7 @@ namespace TopSpinApp
 				tabs.CurrentPage = tabs.Children[1];
 			}
 
-			if (Device.RuntimePlatform == "iOS")
+			if (Device.RuntimePlatform == Device.iOS)
 			{
 				NavigationPage navSetup = new NavigationPage(new SetupPage(iCW, iRevs, iCCW)) { Title = "Train", Icon = "tab_setup.png" };
 				NavigationPage navStats = new NavigationPage(new StatsPage(GetLatestSessions())) { Title = "Stats", Icon = "tab_stats.png" };
@@ -1254,7 +1254,7 @@ namespace TopSpinApp
 		{
 			get
 			{
-				if (Device.RuntimePlatform == "iOS")
+				if (Device.RuntimePlatform == Device.iOS)
 				{
 					return iOSCharList[iOSCharIdx];
 				}
@@ -1403,7 +1403,7 @@ namespace TopSpinApp
 				ConnectCancel = ConnectCancelSource.Token;
 
 				// handle case where connection doesn't finish
-				if (Device.RuntimePlatform == "iOS")
+				if (Device.RuntimePlatform == Device.iOS)
 				{
 					Device.StartTimer(TimeSpan.FromSeconds(11), CheckConnectionSuccess);
 				}
@@ -1520,7 +1520,7 @@ namespace TopSpinApp
 						{
 							try
 							{
-								if (Device.RuntimePlatform == "iOS")
+								if (Device.RuntimePlatform == Device.iOS)
 								{
 									DoReconnectionStuffIOS();
 								}
@@ -1578,7 +1578,7 @@ namespace TopSpinApp
 
 				try
 				{
-					if (Device.RuntimePlatform == "iOS")
+					if (Device.RuntimePlatform == Device.iOS)
 					{
 						RemoveListItem();
 					}
@@ -1645,11 +1645,11 @@ namespace TopSpinApp
 		{
 			try
 			{
-				if (TrainPageShown && Device.RuntimePlatform == "Android")
+				if (TrainPageShown && Device.RuntimePlatform == Device.Android)
 				{
 					ReconnectUpdate(new EventArgs());
 				}
-				else if (TrainPageShown && Device.RuntimePlatform == "iOS")
+				else if (TrainPageShown && Device.RuntimePlatform == Device.iOS)
 				{
 					TrainPage nTrain = new TrainPage(ActiveUser.PreferredRevs, ActiveUser.PreferredCW, ActiveUser.PreferredCCW, true);
 					await Current.MainPage.Navigation.PushModalAsync(new NavigationPage(nTrain));
@@ -1754,7 +1754,7 @@ namespace TopSpinApp
 			bool servicesSetup = false;
 			try
 			{
-				if (Device.RuntimePlatform == "Android")
+				if (Device.RuntimePlatform == Device.Android)
 				{
 					await ActiveAdapter.StopScanningForDevicesAsync();
 
@@ -1770,7 +1770,7 @@ namespace TopSpinApp
 					return true;
 				}
                 
-				else if (Device.RuntimePlatform == "iOS")
+				else if (Device.RuntimePlatform == Device.iOS)
 				{
 					await ActiveAdapter.StopScanningForDevicesAsync();
 
@@ -1813,7 +1813,7 @@ namespace TopSpinApp
 		{
 			try
 			{
-				if (Device.RuntimePlatform == "iOS")
+				if (Device.RuntimePlatform == Device.iOS)
 				{
 					iOSCharList[iOSCharIdx][2].WriteAsync(RoutineStartMessage);
 				}
@@ -1881,7 +1881,7 @@ namespace TopSpinApp
 
 
 				byte[] value;
-				if (Device.RuntimePlatform == "iOS")
+				if (Device.RuntimePlatform == Device.iOS)
 				{
 					value = await iOSCharList[iOSCharIdx][3].ReadAsync();
 				}
@@ -1937,7 +1937,7 @@ namespace TopSpinApp
 					{
 						await DisconnectDevices();
 
-						if (Device.RuntimePlatform == "iOS")
+						if (Device.RuntimePlatform == Device.iOS)
 						{
 							RemoveListItem();
 						}
@@ -1953,7 +1953,7 @@ namespace TopSpinApp
 					if (TrainPageShown)
 					{
 						TrainPage trainPage;
-						if (Device.RuntimePlatform == "Android")
+						if (Device.RuntimePlatform == Device.Android)
 						{
 							trainPage = Application.Current.MainPage.Navigation.ModalStack[0] as TrainPage;
 						}
@@ -1992,7 +1992,7 @@ namespace TopSpinApp
 			try
 			{
 				bool value;
-				if (Device.RuntimePlatform == "iOS")
+				if (Device.RuntimePlatform == Device.iOS)
 				{
 					value = await iOSCharList[iOSCharIdx][2].WriteAsync(RoutineStopMessage);
 				}

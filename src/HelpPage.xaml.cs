@@ -81,7 +81,7 @@ namespace TopSpinApp
 
         protected override void OnDisappearing()
         {
-            if (Device.RuntimePlatform == "Android" && Navigation.NavigationStack.LastOrDefault() == this)
+            if (Device.RuntimePlatform == Device.Android && Navigation.NavigationStack.LastOrDefault() == this)
                 Navigation.PopAsync();
             base.OnDisappearing();
         }
@@ -201,10 +201,10 @@ namespace TopSpinApp
         async void version_ClickedAsync(Object sender, EventArgs e)
         {
             Device.BeginInvokeOnMainThread(() => {
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                     DisplayAlert("Version Number", "v1.12" + "\n" + "Build date: July 20, 2018", "OK");
                     
-                else if (Device.RuntimePlatform == "Android")
+                else if (Device.RuntimePlatform == Device.Android)
                    DisplayAlert("Version Number", "v1.45" + "\n" + "Build date: July 20, 2018", "OK");
             });
         }

@@ -15,7 +15,7 @@ namespace TopSpinApp
         {
             InitializeComponent();
             sessionNum = session.SessionNumber;
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 allGrid.Margin = new Thickness(0, 28, 0, 0);
             }

@@ -52,7 +52,7 @@ namespace TopSpinApp
                 connectedDevice.Text = " Device not connected";
             }
 
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 btSearchBtn.BackgroundColor = Color.FromHex("#9E9E9E");
             }

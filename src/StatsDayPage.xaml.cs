@@ -30,7 +30,7 @@ namespace TopSpinApp
                 Text = "Close",
             };
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 if (fromTrain)
                     ToolbarItems.Add(closeBtn);

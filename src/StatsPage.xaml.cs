@@ -97,7 +97,7 @@ namespace TopSpinApp
 
                     if(data.HasNotes)
                     {
-                        if(Device.RuntimePlatform == "iOS")
+                        if(Device.RuntimePlatform == Device.iOS)
                         {
                             CachedImage noteIcon = new CachedImage()
                             {
@@ -116,7 +116,7 @@ namespace TopSpinApp
 
                             grid.Children.Add(noteIcon,1,0);
                         }
-                        else if(Device.RuntimePlatform == "Android")
+                        else if(Device.RuntimePlatform == Device.Android)
                         {
                             CachedImage noteIcon = new CachedImage()
                             {
@@ -201,7 +201,7 @@ namespace TopSpinApp
 
                     if (data.HasNotes)
                     {
-                        if (Device.RuntimePlatform == "iOS")
+                        if (Device.RuntimePlatform == Device.iOS)
                         {
                             CachedImage noteIcon = new CachedImage()
                             {
@@ -220,7 +220,7 @@ namespace TopSpinApp
 
                             grid.Children.Add(noteIcon, 1, 0);
                         }
-                        else if (Device.RuntimePlatform == "Android")
+                        else if (Device.RuntimePlatform == Device.Android)
                         {
                             CachedImage noteIcon = new CachedImage()
                             {
